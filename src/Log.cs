@@ -52,12 +52,12 @@ namespace ADSync_CGP
         private void InitFileName()
         {
             curLogTime = DateTime.Now;
-            fileName = string.Format("{0}\\{1}.log", logDir, curLogTime.ToString("yyyy-MM-dd"));
+            fileName = Path.Combine(logDir, curLogTime.ToString("yyyy-MM-dd") + ".log");
             try
             {
                 if (CheckSizeLimit())
                 {
-                    fileName = string.Format("{0}\\{1}.log", logDir, curLogTime.ToString("yyyy-MM-dd_HH-mm"));
+                    fileName = Path.Combine(logDir, curLogTime.ToString("yyyy-MM-dd_HH-mm") + ".log");
                 }
             }
             catch (Exception exc) { ThrowException(exc.Message); }

@@ -35,6 +35,11 @@ namespace ADSync_CGP
 
         System.Collections.Concurrent.ConcurrentDictionary<string, User> settingsCache = new System.Collections.Concurrent.ConcurrentDictionary<string, User>();
 
+        static void Main()
+        {
+            ServiceBase.Run(new ADSync_CGP());
+        }
+
         public ADSync_CGP()
         {
             InitializeComponent();
