@@ -64,6 +64,7 @@ namespace ADSync_CGP
 						{
 							Thread.Sleep(1000);
 						}
+						continue; // send the task again
 					}
 					else if (response.GetCode() == 200)
 					{

@@ -62,7 +62,7 @@ namespace CGP
         return null;
       }
       string serverResp = socket.ReadLine();
-      if (serverResp == null)
+      if (string.IsNullOrEmpty(serverResp))
       {
         isConnected = false;
         errorText = socket.GetErrorText();

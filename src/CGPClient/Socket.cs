@@ -66,7 +66,7 @@ namespace CGP
         }
         catch (AuthenticationException e)
         {
-          errorText = e.Message.ToString();
+          errorText = (errorText == null ? "" : errorText + "\n") + e.Message.ToString();
           if (e.InnerException != null)
           {
             errorText += "\nInner exception: " + e.InnerException.Message;
