@@ -39,8 +39,9 @@ namespace ADSync_CGP.Tests
         [Fact]
         public void FindByDnOfAMissingObjectThrows()
         {
+            string ou = Stubs.NewOU("find");
             using (ADSearcher searcher = new ADSearcher("127.0.0.1:389", Stubs.Log()))
-                Assert.Throws<DirectoryOperationException>(() => searcher.FindByDn("CN=nobody,DC=example,DC=test"));
+                Assert.Throws<DirectoryOperationException>(() => searcher.FindByDn("CN=nobody," + ou));
         }
     }
 }
