@@ -57,6 +57,14 @@ namespace System.DirectoryServices.Protocols
       if (parts.Length > 1) port = int.Parse(parts[1]);
     }
 
+    /// <summary>
+    /// A lost or refused connection, as .NET reports it
+    /// </summary>
+    private static LdapException Unavailable(Ldap.LdapException ex)
+    {
+      return new LdapException(ServerDown, "The LDAP server is unavailable: " + ex.Message);
+    }
+
     private Ldap.LdapSearchQueue Search(SearchRequest request)
     {
       try
@@ -73,7 +81,7 @@ namespace System.DirectoryServices.Protocols
       }
       catch (Ldap.LdapException ex)
       {
-        throw new LdapException(ServerDown, "The LDAP server is unavailable: " + ex.Message);
+        throw Unavailable(ex);
       }
     }
 
@@ -89,7 +97,7 @@ namespace System.DirectoryServices.Protocols
       }
       catch (Ldap.LdapException ex)
       {
-        throw new LdapException(ServerDown, "The LDAP server is unavailable: " + ex.Message);
+        throw Unavailable(ex);
       }
       if (message is Ldap.LdapSearchResult)
         return new SearchResultEntry(((Ldap.LdapSearchResult)message).Entry);

@@ -14,14 +14,19 @@ namespace ADSync_CGP.Tests
         private string ou;
         private Cgp cgp = new Cgp();
 
+        private string Entry(string objectClass, string name, string[] attributes)
+        {
+            return Stubs.Entry(Dn(name), objectClass, new[] { "sAMAccountName: " + name + Stubs.RunId }.Concat(attributes).ToArray());
+        }
+
         private string User(string name, params string[] attributes)
         {
-            return Stubs.Entry("CN=" + name + Stubs.RunId + "," + ou, "user", new[] { "sAMAccountName: " + name + Stubs.RunId }.Concat(attributes).ToArray());
+            return Entry("user", name, attributes);
         }
 
         private string Group(string name, params string[] attributes)
         {
-            return Stubs.Entry("CN=" + name + Stubs.RunId + "," + ou, "group", new[] { "sAMAccountName: " + name + Stubs.RunId }.Concat(attributes).ToArray());
+            return Entry("group", name, attributes);
         }
 
         private string Dn(string name)
@@ -115,11 +120,12 @@ namespace ADSync_CGP.Tests
             using (cgp)
             using (Start("map", "ADAccountNameAttribute=userPrincipalName", "title=Title"))
             {
-                Stubs.Ldap(User("map", "userPrincipalName: map" + Stubs.RunId + "@other.test", "employeeType: enabled", "displayName: M", "title: Boss"));
-                WaitForSetting("map" + Stubs.RunId + "@other.test", "Title", "Boss");
-                WaitForSetting("map" + Stubs.RunId + "@other.test", "RealName", "M");
+                string account = "map" + Stubs.RunId + "@other.test";
+                Stubs.Ldap(User("map", "userPrincipalName: " + account, "employeeType: enabled", "displayName: M", "title: Boss"));
+                WaitForSetting(account, "Title", "Boss");
+                WaitForSetting(account, "RealName", "M");
                 Stubs.Ldap(Stubs.Modify(Dn("map"), "delete", "displayName"));
-                WaitForSetting("map" + Stubs.RunId + "@other.test", "RealName", null);
+                WaitForSetting(account, "RealName", null);
             }
         }
 
