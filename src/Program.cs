@@ -534,7 +534,7 @@ namespace ADSync_CGP
                         else
                         {
                             log.Write(2, string.Format("Could not find neither account nor group name attribute in member entry {0}, skip", member_dn));
-                            return;
+                            continue;
                         }
 
                         members.Add(member_name);

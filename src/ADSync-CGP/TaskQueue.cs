@@ -62,6 +62,7 @@ namespace ADSync_CGP
 
 						while (!cli.IsConnected())
 						{
+							if (!isActive) return;
 							Thread.Sleep(1000);
 						}
 						continue; // send the task again

@@ -51,7 +51,10 @@ namespace ADSync_CGP
         if (ex.ErrorCode == 85)
           Register(results[result]);
         else if (ex.ErrorCode == 81)
+        {
           Connect(address);
+          Register(results[result]);
+        }
       }
       catch (DirectoryOperationException ex)
       {

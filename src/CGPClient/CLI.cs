@@ -166,7 +166,8 @@ namespace CGP
       ProcessRequest(new CLIQuit());
       isActive = false;
       kaThread.Join();
-      socket.Close();
+      if (socket.IsConnected())
+        socket.Close();
       isConnected = false;
     }
 
@@ -354,7 +355,7 @@ namespace CGP
 
     private void Reconnect()
     {
-      while (!isConnected)
+      while (!isConnected && isActive)
       {
         foreach (string str in address)
         {
@@ -377,14 +378,14 @@ namespace CGP
           Thread.Sleep(5000);
           continue;
         }
-        CLIResponse cliLoginPrompt = new CLIResponse(serverResp);
+        CLILoginPrompt cliLoginPrompt = new CLILoginPrompt(serverResp);
         if (cliLoginPrompt.GetCode() != CODE_OK)
         {
           socket.Close();
           Thread.Sleep(5000);
           continue;
         }
-        if (Login(login, password))
+        if (secure ? Apop(login, password, cliLoginPrompt.GetSalt()) : Login(login, password))
         {
           socket.Close();
           Thread.Sleep(5000);

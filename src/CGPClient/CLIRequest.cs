@@ -313,7 +313,7 @@ namespace CGP
         if (pair.Value == "#NULL#")
           str += pair.Value + ";";
         else
-          str += "\"" + pair.Value + "\";";
+          str += "\"" + pair.Value.Replace("\"", "\\\"") + "\";";
       }
       str += "\"Members\"=" + ToCGPArr(members) + ";}";
       return base.ToString() + " \"" + groupName + "\" " + str;
@@ -357,7 +357,7 @@ namespace CGP
         if (pair.Value == "#NULL#")
           str += pair.Value + ";";
         else
-          str += "\"" + pair.Value + "\";";
+          str += "\"" + pair.Value.Replace("\"", "\\\"") + "\";";
       }
       str += "\"Members\"=" + ToCGPArr(members) + ";}";
       return base.ToString() + " \"" + groupName + "\" " + str;

@@ -133,6 +133,7 @@ namespace CGP
       Byte[] buf = new Byte[2048];
       StringBuilder line = new StringBuilder();
       int length = -1;
+      Decoder utf8decoder = Encoding.UTF8.GetDecoder();
       // Receive from socket
       // data could be of any length
       // - read until LF found
@@ -158,7 +159,6 @@ namespace CGP
           return null;
         }
         // Decode received data
-        Decoder utf8decoder = Encoding.UTF8.GetDecoder();
         Char[] chars = new Char[utf8decoder.GetCharCount(buf, 0, length)];
         utf8decoder.GetChars(buf, 0, length, chars, 0);
         // Store received data

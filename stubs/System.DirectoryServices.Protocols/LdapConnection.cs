@@ -105,6 +105,8 @@ namespace System.DirectoryServices.Protocols
       Ldap.LdapResponse result = message as Ldap.LdapResponse;
       if (result == null)
         return null; // a referral: not followed
+      if (result.ResultCode == Ldap.LdapException.CONNECT_ERROR || result.ResultCode == Ldap.LdapException.SERVER_DOWN)
+        throw Unavailable(new Ldap.LdapException(result.ErrorMessage, result.ResultCode, null)); // the connection was lost
       if (result.ResultCode != 0)
         throw new DirectoryOperationException(Ldap.LdapException.resultCodeToString(result.ResultCode) + " " + result.ErrorMessage);
 

@@ -4,6 +4,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using CGP;
 using Xunit;
 
@@ -109,11 +112,12 @@ namespace ADSync_CGP.Tests
         }
 
         [Fact]
-        public void ATaskQueuedWhileCGPIsAwayIsSentAfterTheReconnect()
+        public async Task ATaskQueuedWhileCGPIsAwayIsSentAfterTheSecureReconnectAndAStopThenEnds()
         {
+            string logDir = Stubs.TempDir();
             using (Cgp cgp = new Cgp())
             {
-                CLI cli = Login(cgp);
+                CLI cli = new CLI(Stubs.Log(logDir), "postmaster", "pw", new[] { "127.0.0.1" }, cgp.Port, true);
                 TaskQueue queue = Queue(cgp, cli);
 
                 cgp.Dispose();
@@ -121,10 +125,32 @@ namespace ADSync_CGP.Tests
                 Stubs.WaitFor(() => !cli.IsConnected(), "the lost connection");
                 cgp.Start();
                 Stubs.WaitFor(() => cgp.Account("a@example.test") != null, "the task after the reconnect");
+                Assert.Equal(2, Regex.Matches(Stubs.ReadLog(logDir), "CLI request: APOP").Count);
+                Assert.DoesNotContain("CLI request: USER", Stubs.ReadLog(logDir));
 
-                queue.Dispose();
-                cli.Logout();
+                cgp.Dispose();
+                queue.AddTask(new CLIUpdateAccountSettings("a@example.test", RealName("B")));
+                Stubs.WaitFor(() => !cli.IsConnected(), "the lost connection");
+                Task stop = Task.Run(() => { queue.Dispose(); cli.Logout(); });
+                Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(30))));
+                await stop;
             }
+        }
+
+        [Fact]
+        public void ReadLineDecodesACharacterSplitAcrossReads()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            byte[] line = Encoding.UTF8.GetBytes("200 Müller\r\n");
+            listener.AcceptTcpClientAsync().ContinueWith(client =>
+            {
+                client.Result.GetStream().Write(line, 0, 6); // ends inside the two bytes of ü
+                Thread.Sleep(200);
+                client.Result.GetStream().Write(line, 6, line.Length - 6);
+            });
+            Assert.Equal("200 Müller", new CGP.Socket("localhost", "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port).ReadLine());
+            listener.Stop();
         }
 
         [Fact]

@@ -65,9 +65,14 @@ namespace ADSync_CGP.Tests
             get { return bigOU.Value; }
         }
 
-        public static Log Log()
+        public static Log Log(string dir = null)
         {
-            return new Log(TempDir(), 5, 1 << 20, 60);
+            return new Log(dir ?? TempDir(), 5, 1 << 20, 60);
+        }
+
+        public static string ReadLog(string dir)
+        {
+            return string.Join("", Directory.GetFiles(dir).Select(ReadShared));
         }
 
         /// <summary>
@@ -222,7 +227,7 @@ namespace ADSync_CGP.Tests
 
         public string Log
         {
-            get { return string.Join("", Directory.GetFiles(LogDir).Select(Stubs.ReadShared)); }
+            get { return Stubs.ReadLog(LogDir); }
         }
 
         public static new string EventLog

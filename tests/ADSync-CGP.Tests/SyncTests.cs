@@ -174,15 +174,15 @@ namespace ADSync_CGP.Tests
         public void AGroupIsSetWithItsSettingsAndMembersNames()
         {
             using (cgp)
-            using (Start("group", "ADGroupSetReplyTo=info"))
+            using (Start("group", "ADGroupSetReplyTo=info", "ADGroupRealNameAttribute=displayName"))
             {
-                Stubs.Ldap(User("member", "employeeType: enabled") + Group("nested", "description: enabled")
-                    + Group("group", "description: enabled", "info: NO", "member: " + Dn("member"), "member: " + Dn("nested")));
+                Stubs.Ldap(User("member", "employeeType: enabled") + Group("nested", "description: enabled") + Stubs.Entry(Dn("contact"), "contact")
+                    + Group("group", "description: enabled", "info: NO", "displayName: Sales \"EU\"", "member: " + Dn("member"), "member: " + Dn("nested"), "member: " + Dn("contact")));
                 Stubs.WaitFor(() => cgp.State["groups"][Address("group")] != null && cgp.State["groups"][Address("nested")] != null, "the groups");
 
                 JToken group = cgp.State["groups"][Address("group")];
                 Assert.Equal(new[] { "member" + Stubs.RunId, "nested" + Stubs.RunId }, group["members"].Select(member => (string)member).OrderBy(member => member));
-                Assert.Equal("{\"Expand\":\"YES\",\"RealName\":\"group" + Stubs.RunId + "\",\"RejectAutomatic\":\"YES\",\"RemoveAuthor\":\"YES\",\"RemoveToAndCc\":\"YES\",\"SetReplyTo\":\"NO\"}",
+                Assert.Equal("{\"Expand\":\"YES\",\"RealName\":\"Sales \\\"EU\\\"\",\"RejectAutomatic\":\"YES\",\"RemoveAuthor\":\"YES\",\"RemoveToAndCc\":\"YES\",\"SetReplyTo\":\"NO\"}",
                     group["settings"].ToString(Newtonsoft.Json.Formatting.None));
                 Assert.Empty(cgp.State["groups"][Address("nested")]["members"]);
             }
