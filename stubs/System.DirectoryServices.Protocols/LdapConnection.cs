@@ -60,9 +60,9 @@ namespace System.DirectoryServices.Protocols
     /// <summary>
     /// A lost or refused connection, as .NET reports it
     /// </summary>
-    private static LdapException Unavailable(Ldap.LdapException ex)
+    private static LdapException Unavailable(string message)
     {
-      return new LdapException(ServerDown, "The LDAP server is unavailable: " + ex.Message);
+      return new LdapException(ServerDown, "The LDAP server is unavailable: " + message);
     }
 
     private Ldap.LdapSearchQueue Search(SearchRequest request)
@@ -81,7 +81,7 @@ namespace System.DirectoryServices.Protocols
       }
       catch (Ldap.LdapException ex)
       {
-        throw Unavailable(ex);
+        throw Unavailable(ex.Message);
       }
     }
 
@@ -97,7 +97,7 @@ namespace System.DirectoryServices.Protocols
       }
       catch (Ldap.LdapException ex)
       {
-        throw Unavailable(ex);
+        throw Unavailable(ex.Message);
       }
       if (message is Ldap.LdapSearchResult)
         return new SearchResultEntry(((Ldap.LdapSearchResult)message).Entry);
@@ -106,7 +106,7 @@ namespace System.DirectoryServices.Protocols
       if (result == null)
         return null; // a referral: not followed
       if (result.ResultCode == Ldap.LdapException.CONNECT_ERROR || result.ResultCode == Ldap.LdapException.SERVER_DOWN)
-        throw Unavailable(new Ldap.LdapException(result.ErrorMessage, result.ResultCode, null)); // the connection was lost
+        throw Unavailable(Ldap.LdapException.resultCodeToString(result.ResultCode)); // the connection was lost
       if (result.ResultCode != 0)
         throw new DirectoryOperationException(Ldap.LdapException.resultCodeToString(result.ResultCode) + " " + result.ErrorMessage);
 
