@@ -67,7 +67,7 @@ namespace ADSync_CGP
 						}
 						continue; // send the task again
 					}
-					else if (response.GetCode() == 200)
+					else if (response.GetCode() == CLI.CODE_OK)
 					{
 						if (request.GetType() == typeof(CLICreateAccount))
 						{
@@ -106,7 +106,7 @@ namespace ADSync_CGP
 							}
 						}
 					}
-					else if (request.GetType() == typeof(CLICreateAccount) && response.GetCode() == 520)
+					else if (request.GetType() == typeof(CLICreateAccount) && response.GetCode() == CLI.CODE_ACCOUNT_EXISTS)
 					{
 						// Request to create an account, while it's already exists in CGPRO
 						// so update it instead
@@ -120,7 +120,7 @@ namespace ADSync_CGP
 							log.Write(LogLevel.ERROR, "Could not update existing account: failed to restore info from create request");
 						}
 					}
-					else if (request.GetType() == typeof(CLIUpdateAccountSettings) && response.GetCode() == 513)
+					else if (request.GetType() == typeof(CLIUpdateAccountSettings) && response.GetCode() == CLI.CODE_UNKNOWN_USER_ACCOUNT)
 					{
 						// Request to update an account, while it doesn't exist in CGPRO
 						// so create it then
@@ -134,7 +134,7 @@ namespace ADSync_CGP
 							log.Write(LogLevel.ERROR, "Could not create non-existing account: failed to restore info from update request");
 						}
 					}
-					else if (request.GetType() == typeof(CLICreateGroup) && response.GetCode() == 523)
+					else if (request.GetType() == typeof(CLICreateGroup) && response.GetCode() == CLI.CODE_GROUP_EXISTS)
 					{
 						// Request to create a group, while it's already exists in CGPRO
 						// so set it instead
@@ -148,7 +148,7 @@ namespace ADSync_CGP
 							log.Write(LogLevel.ERROR, "Could not set existing group: failed to restore info from create request");
 						}
 					}
-					else if (request.GetType() == typeof(CLISetGroup) && response.GetCode() == 552)
+					else if (request.GetType() == typeof(CLISetGroup) && response.GetCode() == CLI.CODE_GROUP_NOT_FOUND)
 					{
 						// Request to update a group, while it doesn't exist in CGPRO
 						// so create it then

@@ -25,7 +25,7 @@ namespace CGP
       }
       else
       {
-        code = 200;
+        code = CLI.CODE_OK;
         text = line;
       }
     }
