@@ -72,8 +72,8 @@ namespace ADSync_CGP
 
             ADBaseDN = CutField("ADBaseDN", d).Split('|');
 
-			string v = CutField("ADCGSyncAllOnStart", d);
-			if (!string.IsNullOrEmpty(v) && v == "true") ADCGSyncAllOnStart = true; else ADCGSyncAllOnStart = false;
+			string syncAllOnStartValue = CutField("ADCGSyncAllOnStart", d);
+			if (!string.IsNullOrEmpty(syncAllOnStartValue) && syncAllOnStartValue == "true") ADCGSyncAllOnStart = true; else ADCGSyncAllOnStart = false;
 
 			ADCGStatusScript = CutField("ADCGStatusScript", d);
 			if (!string.IsNullOrEmpty(ADCGStatusScript))
@@ -124,35 +124,33 @@ namespace ADSync_CGP
 			if (CGProAddress.Length == 0 || string.IsNullOrEmpty(CGProUsername) || string.IsNullOrEmpty(CGProPassword))
 				ThrowException("CGPro settings are missing");
 
-			string s0 = CutField("CGProPort", d);
-			if (s0 == null || !int.TryParse(s0, out CGProPort))
+			string portValue = CutField("CGProPort", d);
+			if (portValue == null || !int.TryParse(portValue, out CGProPort))
 				CGProPort = 106; // 106 = default CLI port
 
-			string s1 = CutField("CGProSSL", d);
-            CGProSSL = string.Equals(s1, "true");
+			CGProSSL = string.Equals(CutField("CGProSSL", d), "true");
 
             CGProSSLDomain = CutField("CGProDomain", d);
 
-			string s2 = CutField("CGProSecureLogin", d);
-            CGProSecureLogin = string.Equals(s2, "true");
+			CGProSecureLogin = string.Equals(CutField("CGProSecureLogin", d), "true");
 
             logDir = CutField("LogDir", d);
             if (string.IsNullOrEmpty(logDir)) logDir = @"C:\Program Files (x86)\CommuniGate Systems\ADSync-CGP";
 
-			string s3 = CutField("LogLevel", d);
-			if (string.IsNullOrEmpty(s3) || !int.TryParse(s3, out logLevel))
+			string logLevelValue = CutField("LogLevel", d);
+			if (string.IsNullOrEmpty(logLevelValue) || !int.TryParse(logLevelValue, out logLevel))
 				logLevel = 4; // default
 
-			string s4 = CutField("LogSizeLimit", d);
-			if (string.IsNullOrEmpty(s4) || !int.TryParse(s4, out logSizeLimit))
+			string logSizeLimitValue = CutField("LogSizeLimit", d);
+			if (string.IsNullOrEmpty(logSizeLimitValue) || !int.TryParse(logSizeLimitValue, out logSizeLimit))
 				logSizeLimit = 3; // default
 
-			string s7 = CutField("LogRotationPeriod", d);
-			if (string.IsNullOrEmpty(s7) || !int.TryParse(s7, out logRotationPeriod))
+			string logRotationPeriodValue = CutField("LogRotationPeriod", d);
+			if (string.IsNullOrEmpty(logRotationPeriodValue) || !int.TryParse(logRotationPeriodValue, out logRotationPeriod))
 				logRotationPeriod = 60; // default
 
-			string s8 = CutField("CacheSize", d);
-			if (string.IsNullOrEmpty(s8) || !int.TryParse(s8, out cacheSize))
+			string cacheSizeValue = CutField("CacheSize", d);
+			if (string.IsNullOrEmpty(cacheSizeValue) || !int.TryParse(cacheSizeValue, out cacheSize))
 				cacheSize = 1000; // default
 
 			// these fields are obsolete so ignore them
