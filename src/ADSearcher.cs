@@ -22,9 +22,7 @@ namespace ADSync_CGP
 
             SearchRequest request = new SearchRequest(dn, filter, SearchScope.Subtree, null);
 
-            SearchResponse response = (SearchResponse)connection.SendRequest(request);
-
-            return response;
+            return (SearchResponse)connection.SendRequest(request);
         }
 
         public List<SearchResponse> FindAll(string baseDN, string[] attributeList)

@@ -54,7 +54,7 @@ namespace CGP
       }
       catch (SocketException e)
       {
-        errorText = e.Message.ToString();
+        errorText = e.Message;
         return;
       }
       if (secure)
@@ -66,7 +66,7 @@ namespace CGP
         }
         catch (AuthenticationException e)
         {
-          errorText = (errorText == null ? "" : errorText + "\n") + e.Message.ToString();
+          errorText = (errorText == null ? "" : errorText + "\n") + e.Message;
           if (e.InnerException != null)
           {
             errorText += "\nInner exception: " + e.InnerException.Message;
@@ -121,7 +121,7 @@ namespace CGP
       }
       catch (ObjectDisposedException e)
       {
-        errorText = e.Message.ToString();
+        errorText = e.Message;
         Close();
         return true;
       }
