@@ -72,8 +72,7 @@ namespace ADSync_CGP
 
             ADBaseDN = CutField("ADBaseDN", d).Split('|');
 
-			string syncAllOnStartValue = CutField("ADCGSyncAllOnStart", d);
-			if (!string.IsNullOrEmpty(syncAllOnStartValue) && syncAllOnStartValue == "true") ADCGSyncAllOnStart = true; else ADCGSyncAllOnStart = false;
+			ADCGSyncAllOnStart = string.Equals(CutField("ADCGSyncAllOnStart", d), "true");
 
 			ADCGStatusScript = CutField("ADCGStatusScript", d);
 			if (!string.IsNullOrEmpty(ADCGStatusScript))
